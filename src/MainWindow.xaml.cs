@@ -216,7 +216,7 @@ namespace WpfApp
                     // The last two bytes hold the check code that the device sent.
                     byte[] recordCheckCode = sequenceBytes.Slice(sequenceBytes.Length - 2, 2).ToArray();
                     //檢查：CRC 的結果等於 recordCheckCode 且 recordCheckCode != 0x0000 才為合法封包
-                    if (new byte[][] { new byte[] { 0x00, 0x00 } }.Any(x => x.SequenceEqual(calcCheckCode)) || !CRC.Check(calcCheckCode, recordCheckCode))
+                    if (new byte[][] { new byte[] { 0x00, 0x00 } }.Any(x => x.SequenceEqual(recordCheckCode)) || !CRC.Check(calcCheckCode, recordCheckCode))
                     {
                         InputLog($"CRC is error !\r", false);
                         return;
