@@ -50,13 +50,19 @@ namespace WpfApp
         /// </summary>
         private void btnListen_Click(object sender, RoutedEventArgs e)
         {
+            //Port 不是數字時記錄錯誤，按鈕保持可用
+            if (!int.TryParse(txtPort.Text, out int port))
+            {
+                InputLog($"Port is error !\r", false);
+                return;
+            }
             //Disable 按鈕，避免多次觸發，以免重新初始化時機資源衝突而出錯、當機
             btnListen.IsEnabled = false;
             // The button is disabled so that a second click cannot start another listener on the
             // same port.
             btnListen.Foreground = new SolidColorBrush(Colors.Gray);
             //啟動 Socket
-            StartListener(Convert.ToInt32(txtPort.Text));
+            StartListener(port);
         }
 
         /// <summary>
@@ -115,6 +121,8 @@ namespace WpfApp
                             }
                             //有 client 已離線
                             OnSessionClosed(tcpClient);
+                            //釋放 client 的 Socket 與 NetworkStream
+                            tcpClient.Close();
                         }, _cancellationTokenSource.Token);
                     }
                     // This is reached only after cancellation has been seen at the top of the
