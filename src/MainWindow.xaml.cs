@@ -414,7 +414,7 @@ namespace WpfApp
         {
             // The computed check code and the recorded two bytes are compared as hex strings, so
             // both must have the same length and byte order to match.
-            return BitConverter.ToString(CRC6.GetHashByteArray(bytes)).Equals(BitConverter.ToString(CRC));
+            return BitConverter.ToString(CRC16.GetHashByteArray(bytes)).Equals(BitConverter.ToString(CRC));
         }
     }
 }

@@ -3,7 +3,7 @@ namespace WpfApp
     /// <summary>
     /// CRC-16/MODBUS 檢驗碼
     /// </summary>
-    public class CRC6
+    public class CRC16
     {
         /// <summary>
         /// 計算檢驗碼
