@@ -212,7 +212,7 @@ namespace WpfApp
                 // An empty buffer throws here. The catch below logs it, and no ACK is sent.
                 byte Header = bytes[0]; //1
 
-                //160 目前協議未強制 Haeader 必須 = 0xA0
+                //160 目前協議未強制 Header 必須 = 0xA0
                 if (Header.Equals(0xA0))
                 {
                     // The serial number is big-endian. For example, bytes 0x01 and 0x02 give 1 *
@@ -231,8 +231,8 @@ namespace WpfApp
                     }
 
                     //CompactPacketIDNum
-                    string SFrameIn = packIDNum.ToString().PadLeft(2, '0').ToUpper();
-                    switch (SFrameIn)
+                    string packID = packIDNum.ToString().PadLeft(2, '0').ToUpper();
+                    switch (packID)
                     {
                         // IDs 00 and 01 are only acknowledged and are not decoded.
                         case "00":  // IDNum = 00H，IP2286 等修正補充封包格式，預留。
@@ -242,19 +242,19 @@ namespace WpfApp
                         case "02":  // IDNum = 02H，RD06 標籤編碼回報封包。
                         case "03":  // IDNum = 03H，包含控制指令的位址碼回覆封包。
                             //處理 Server 端釋出的下行 ID
-                            string DevieceHardwareID = "";
+                            string DeviceHardwareID = "";
                             // Bytes 4 to 11 give 16 hex characters. The first nibble is dropped
                             // and the remaining 15 must all be digits. For example, 0x08 0x61 0x23
                             // ... becomes "0861 23..." and then "86123...".
                             if (Regex.IsMatch(BitConverter.ToString(bytes, 4, 8).Replace("-", "").Substring(1), "^\\d{15}$"))
                             {
-                                DevieceHardwareID = BitConverter.ToString(bytes, 4, 8).Replace("-", "").Substring(1);
+                                DeviceHardwareID = BitConverter.ToString(bytes, 4, 8).Replace("-", "").Substring(1);
                             }
                             else
                                 throw new Exception("The hardware ID is error");
 
                             #region Decode
-                            object SFrameOut = null;
+                            object decodedPacket = null;
                             #region RD06
                             // A null result is turned into an exception. The catch logs it, and
                             // the tag lists and ACK are skipped.
@@ -307,7 +307,7 @@ namespace WpfApp
                             #endregion
 
                             // Null members are written as null in the JSON log.
-                            SFrameOut = new
+                            decodedPacket = new
                             {
                                 DPacket = DPacket_RD06,
                                 Tags08 = TAG08List,
@@ -316,8 +316,8 @@ namespace WpfApp
                             };
 
                             #region 須訂閱服務，將 DPacket、TPackets 交付
-                            if (SFrameOut != null)
-                                InputLog($"{Newtonsoft.Json.JsonConvert.SerializeObject(SFrameOut)}\r", false);
+                            if (decodedPacket != null)
+                                InputLog($"{Newtonsoft.Json.JsonConvert.SerializeObject(decodedPacket)}\r", false);
                             #endregion
                             #endregion
                             break;
