@@ -107,9 +107,8 @@ namespace WpfApp
                                 if (netStream.DataAvailable)
                                 {
                                     //創建遠端傳送過來的封包數據緩衝區
-                                    byte[] bytes = null;
                                     //存放當前 client 客戶端下面可讀數據的長度
-                                    bytes = new byte[tcpClient.Available];
+                                    byte[] bytes = new byte[tcpClient.Available];
                                     //將流中數據寫入 bytes 緩衝區中
                                     netStream.Read(bytes, 0, bytes.Length);
                                     //讀到遠端 Client 傳送過來的封包數據
@@ -330,7 +329,7 @@ namespace WpfApp
                     }
 
                     //Server 封包確認
-                    int Ack = Convert.ToInt32(BitConverter.ToString(bytes, (int)(bytes.Length - 4), 2).Replace("-", ""), 16);
+                    int Ack = Convert.ToInt32(BitConverter.ToString(bytes, bytes.Length - 4, 2).Replace("-", ""), 16);
                     // The ACK echoes the two bytes just before the check code, read as a 16-bit
                     // hex number. For example, 0x00 0x2A becomes "002A", which gives "@ACK,42#".
                     // Any exception above skips this step, so packets that fail the ID check or
